@@ -41,8 +41,8 @@ namespace TargetDummy
         public bool WouldDie;
 
         /// <summary>
-        /// A byte, so it stays small; the choices are Hurt, Push, Impact, Direct, Heal and State.
+        /// A byte, so it stays small; the choices are Hurt, Push, Impact, Direct, Heal, State and None.
         /// </summary>
-        internal enum Kind : byte { Hurt, Push, Impact, Direct, Heal, State }
+        internal enum Kind : byte { Hurt, Push, Impact, Direct, Heal, State, None }
     }
 }
