@@ -68,5 +68,7 @@ static void Watch(string what, Action after)
     Engine.Run(0.1f);
     Console.WriteLine($"--- {what}:");
     foreach (var text in Object.FindObjectsByType<TextMeshPro>(FindObjectsSortMode.None).Where(t => t.text != "Cosmetics"))
-        Console.WriteLine($"    {text.transform.parent?.name ?? ""} {text.name}: {Regex.Replace(text.text, "<[^>]+>", "").Replace("\n", " / ")}");
+        Console.WriteLine($"    {PathOf(text.transform)}: {Regex.Replace(text.text, "<[^>]+>", "").Replace("\n", " / ")}");
 }
+
+static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
