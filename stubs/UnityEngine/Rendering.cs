@@ -40,7 +40,6 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> v) => points = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
-        public int[] GetTriangles(int submesh) => submeshes[submesh];
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
         {
@@ -173,12 +172,8 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => values[property] = value;
         public Color GetColor(string property) => values.TryGetValue(property, out var v) ? (Color)v : Color.white;
         public void SetFloat(string property, float value) => values[property] = value;
-        public float GetFloat(string property) => values.TryGetValue(property, out var v) ? (float)v : 0f;
         public void SetTexture(string property, Texture value) => values[property] = value;
-        public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? (Texture)v : null;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Camera : Behaviour
