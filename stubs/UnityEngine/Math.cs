@@ -161,6 +161,15 @@ namespace UnityEngine
             return new Vector3(Mathf.Clamp(p.x, lo.x, hi.x), Mathf.Clamp(p.y, lo.y, hi.y), Mathf.Clamp(p.z, lo.z, hi.z));
         }
         public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
+
+        // The eight corners of a box with these extents around the origin.
+        internal static Vector3[] Corners(Vector3 extents)
+        {
+            var corners = new Vector3[8];
+            for (int i = 0; i < 8; i++)
+                corners[i] = Vector3.Scale(extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
+            return corners;
+        }
     }
 
     public struct Color

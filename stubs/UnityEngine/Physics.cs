@@ -174,9 +174,7 @@ namespace UnityEngine
         private static Bounds Box(Vector3 center, Vector3 halfExtents, Quaternion orientation)
         {
             var box = new Bounds(center, Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                box.Encapsulate(center + orientation * Vector3.Scale(halfExtents,
-                    new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
+            foreach (var corner in Bounds.Corners(halfExtents)) box.Encapsulate(center + orientation * corner);
             return box;
         }
 

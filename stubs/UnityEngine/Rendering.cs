@@ -60,12 +60,8 @@ namespace UnityEngine
         internal static Mesh Primitive(PrimitiveType type)
         {
             if (primitives.TryGetValue(type, out var mesh)) return mesh;
-            float depth = type == PrimitiveType.Quad ? 0f : 0.5f;
-            var corners = new List<Vector3>();
-            for (int i = 0; i < 8; i++)
-                corners.Add(new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -depth : depth));
             mesh = new Mesh { name = type.ToString() };
-            mesh.vertices = corners.ToArray();
+            mesh.vertices = Bounds.Corners(new Vector3(0.5f, 0.5f, type == PrimitiveType.Quad ? 0f : 0.5f));
             mesh.SetTriangles(new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }, 0);
             return primitives[type] = mesh;
         }
