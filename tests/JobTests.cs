@@ -205,18 +205,4 @@ public class JobTests : World
         Frames(3f);
         Assert.True(Quaternion.Angle(upper.localRotation, Quaternion.identity) < 0.5f);
     }
-
-    internal static float[] Payload(ExitGames.Client.Photon.EventData e) => (float[])((object[])e.CustomData)[1];
-
-    internal static GameObject Throw(Dummy at, float speed, float mass)
-    {
-        var crate = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        crate.transform.localScale = Vector3.one * 0.5f;
-        crate.transform.position = ChestOf(at) + at.transform.forward * 1.2f;
-        var body = crate.AddComponent<Rigidbody>();
-        body.mass = mass;
-        body.velocity = -at.transform.forward * speed;
-        crate.AddComponent<PhysGrabObjectImpactDetector>();
-        return crate;
-    }
 }

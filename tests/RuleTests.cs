@@ -108,14 +108,14 @@ public class RuleTests : World
     public void SlowAndCartObjectsDontCountAndEachObjectBacksOff()
     {
         Level();
-        JobTests.Throw(Dummy.Target, 1.5f, 2f);
-        var inCart = JobTests.Throw(Dummy.Target, 12f, 2f);
+        Throw(Dummy.Target, 1.5f, 2f);
+        var inCart = Throw(Dummy.Target, 12f, 2f);
         AccessTools.Field(typeof(PhysGrabObjectImpactDetector), "inCart").SetValue(inCart.GetComponent<PhysGrabObjectImpactDetector>(), true);
         Frames(1.2f);
         Assert.Empty(Numbers());
 
         // Rising through the whole body at 2.5 m/s, it touches for longer than its back-off.
-        var crate = JobTests.Throw(Dummy.Target, 0f, 1f);
+        var crate = Throw(Dummy.Target, 0f, 1f);
         crate.transform.position = Dummy.Target.transform.position + Vector3.up * 0.7f;
         crate.GetComponent<Rigidbody>().velocity = Vector3.up * 2.5f;
         Frames(0.45f);
@@ -179,7 +179,7 @@ public class RuleTests : World
         Level();
         PhotonNetwork.Raised.Clear();
         Frames(6.05f);
-        Assert.Equal(2, PhotonNetwork.Raised.Count(r => JobTests.Payload(r.Event)[0] == (byte)HitInfo.Kind.State));
+        Assert.Equal(2, PhotonNetwork.Raised.Count(r => Payload(r.Event)[0] == (byte)HitInfo.Kind.State));
     }
 
     [Fact]
@@ -250,7 +250,7 @@ public class RuleTests : World
         ally.playerHealth.HurtOther(30, chest + Vector3.right);
         var request = Assert.Single(PhotonNetwork.Raised);
         Assert.Equal(ReceiverGroup.MasterClient, request.Receivers);
-        Assert.Equal(new[] { (float)HitInfo.Kind.Direct, 30f, -1f, 0f, 0f }, JobTests.Payload(request.Event));
+        Assert.Equal(new[] { (float)HitInfo.Kind.Direct, 30f, -1f, 0f, 0f }, Payload(request.Event));
         Assert.Equal(970, AllyApi.Health);
     }
 

@@ -79,6 +79,20 @@ public abstract class World : IDisposable
         return zone;
     }
 
+    protected static float[] Payload(ExitGames.Client.Photon.EventData e) => (float[])((object[])e.CustomData)[1];
+
+    private protected static GameObject Throw(Dummy at, float speed, float mass)
+    {
+        var crate = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        crate.transform.localScale = Vector3.one * 0.5f;
+        crate.transform.position = ChestOf(at) + at.transform.forward * 1.2f;
+        var body = crate.AddComponent<Rigidbody>();
+        body.mass = mass;
+        body.velocity = -at.transform.forward * speed;
+        crate.AddComponent<PhysGrabObjectImpactDetector>();
+        return crate;
+    }
+
     private protected static Vector3 ChestOf(Dummy d) => d.Chest.position + d.transform.forward * 0.4f;
 
     // The texts of the numbers that are up, newest last.
