@@ -162,9 +162,9 @@ namespace TargetDummy
                 // Target and Ally always get opposite signs, so they go on opposite sides of the
                 // machine.
                 float side = (Settings.PreferRightSide.Value ? 1f : -1f) * (kind == DummyKind.Ally ? -1f : 1f);
-                // Without bounds, the centre is taken back 0.7 m from the anchor, the gap the
-                // anchor was put forward by.
-                Vector3 centre = bodyKnown ? new Vector3(body.center.x, floorY, body.center.z) : anchor - front * 0.7f;
+                // Without bounds, the centre is taken back 1.2 m from the anchor, the guessed 0.5 m
+                // half-depth and the 0.7 m gap the anchor was put forward by.
+                Vector3 centre = bodyKnown ? new Vector3(body.center.x, floorY, body.center.z) : anchor - front * 1.2f;
                 float radius = bodyKnown ? Extent(body, right) : 0.6f;
 
                 Vector3 ideal = centre + right * (side * (radius + Settings.SideDistance.Value)) + front * Settings.ForwardDistance.Value;
