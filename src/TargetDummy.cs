@@ -32,7 +32,6 @@ namespace TargetDummy
         private static Dummy owner;
         private static Collider body;
 
-        private static readonly List<PlayerAvatar> withDummy = new List<PlayerAvatar>();
         private static readonly Assembly Game = typeof(SemiFunc).Assembly;
         private static readonly Assembly Self = typeof(PseudoPlayer).Assembly;
 
@@ -254,10 +253,9 @@ namespace TargetDummy
             {
                 return;
             }
-            // One shared list is reused and refilled on each call, so a caller holding the
-            // previous result sees it change on the next call.
-            withDummy.Clear();
-            withDummy.AddRange(__result);
+            // A new list on each call, so a caller holding or editing one result, or calling
+            // again while looping over it, never touches another's.
+            var withDummy = new List<PlayerAvatar>(__result);
             // Guards against a duplicate entry if the dummy is ever in the game's list already.
             if (!withDummy.Contains(Avatar))
             {
@@ -351,7 +349,6 @@ namespace TargetDummy
             vision = null;
             owner = null;
             body = null;
-            withDummy.Clear();
         }
     }
 
