@@ -9,7 +9,7 @@ using Xunit;
 
 namespace TargetDummy.Tests;
 
-// The rules the jobs rest on, related cases together.
+// The rules those features rest on, related cases together.
 public class RuleTests : World
 {
     static readonly Vector3 TargetIdeal = new(-1.9f, 0f, 4.7f);

@@ -12,11 +12,11 @@ using Object = UnityEngine.Object;
 
 namespace TargetDummy.Tests;
 
-// One short test for each job, through the plug-in as the loader and the game join it.
-public class JobTests : World
+// One short test for each thing the plug-in does, through the plug-in as the loader and the game join it.
+public class FeatureTests : World
 {
     [Fact]
-    public void J1_LoadWritesEverySettingAppliesEveryPatchAndReadsEditedValues()
+    public void LoadWritesEverySettingAppliesEveryPatchAndReadsEditedValues()
     {
         var path = Path.Combine(BepInEx.Paths.ConfigPath, "TargetDummy.cfg");
         var text = File.ReadAllText(path);
@@ -44,7 +44,7 @@ public class JobTests : World
     }
 
     [Fact]
-    public void J2_TargetStandsRightOfTheMachineAndAllyLeftOnClearFloor()
+    public void TargetStandsRightOfTheMachineAndAllyLeftOnClearFloor()
     {
         Level();
         var machine = CosmeticShopMachine.instance.transform;
@@ -56,7 +56,7 @@ public class JobTests : World
     }
 
     [Fact]
-    public void J3_BuildsTheStandModelAndHitboxes()
+    public void BuildsTheStandModelAndHitboxes()
     {
         Level();
         var target = Dummy.Target.transform;
@@ -77,7 +77,7 @@ public class JobTests : World
     }
 
     [Fact]
-    public void J4_AnEnemyZoneHurtsTheTargetOncePerCooldown()
+    public void AnEnemyZoneHurtsTheTargetOncePerCooldown()
     {
         Level();
         Zone(ChestOf(Dummy.Target), z => { z.enemyLogic = true; z.enemyDamage = 100; z.enemyDamageCooldown = 1f; z.enemyHitForce = 4f; });
@@ -88,7 +88,7 @@ public class JobTests : World
     }
 
     [Fact]
-    public void J5_AFastThrownObjectGivesAnImpact()
+    public void AFastThrownObjectGivesAnImpact()
     {
         Level();
         Throw(Dummy.Target, 12f, 2f);
@@ -97,7 +97,7 @@ public class JobTests : World
     }
 
     [Fact]
-    public void J6_ANumberRisesAndFadesAndTheTotalFadesAfterThreeSeconds()
+    public void ANumberRisesAndFadesAndTheTotalFadesAfterThreeSeconds()
     {
         Level();
         Dummy.Target.TargetDummyHit(new[] { 100f, 1f, 0f, 0f });
@@ -115,7 +115,7 @@ public class JobTests : World
     }
 
     [Fact]
-    public void J7_TheAllyNeverDropsBelowOneAndItsBarShowsHealth()
+    public void TheAllyNeverDropsBelowOneAndItsBarShowsHealth()
     {
         Level();
         AllyApi.Hurt(1500, Vector3.forward);
@@ -129,7 +129,7 @@ public class JobTests : World
     }
 
     [Fact]
-    public void J8_OtherModsSeeTheAllyAsATeammate()
+    public void OtherModsSeeTheAllyAsATeammate()
     {
         Level();
         var ally = SemiFunc.PlayerAvatarGetFromPhotonID(PseudoPlayer.ViewId);
@@ -142,7 +142,7 @@ public class JobTests : World
     }
 
     [Fact]
-    public void J9_AllyApiAndTargetDummyHitServeOtherMods()
+    public void AllyApiAndTargetDummyHitServeOtherMods()
     {
         Level();
         Assert.True(AllyApi.Exists);
@@ -156,7 +156,7 @@ public class JobTests : World
     }
 
     [Fact]
-    public void J10_TheHostSharesHitsAndAppliesClientRequests()
+    public void TheHostSharesHitsAndAppliesClientRequests()
     {
         PhotonNetwork.InRoom = PhotonNetwork.IsMasterClient = true;
         Level();
@@ -181,7 +181,7 @@ public class JobTests : World
     }
 
     [Fact]
-    public void J11_TheModelsKeepOnlyVisibleMeshPieces()
+    public void TheModelsKeepOnlyVisibleMeshPieces()
     {
         Level();
         var robe = Child(Dummy.Target.transform, "Upper/Robe");
@@ -195,7 +195,7 @@ public class JobTests : World
     }
 
     [Fact]
-    public void J12_AHitTipsTheUpperPartAwayAndASpringRightsIt()
+    public void AHitTipsTheUpperPartAwayAndASpringRightsIt()
     {
         Level();
         var upper = Child(Dummy.Target.transform, "Upper");
