@@ -177,8 +177,8 @@ namespace TargetDummy
                     if (!Search(centre, ideal, side, out spot, out headroom))
                     {
                         // Nowhere clear to the side: at the front corner instead.
-                        Vector3 front_corner = anchor + front * 1.6f + right * (side * 1.2f);
-                        spot = FloorAt(front_corner, floorY + 1.4f, 3.0f, out float y) ? new Vector3(front_corner.x, y, front_corner.z) : new Vector3(front_corner.x, floorY, front_corner.z);
+                        Vector3 frontCorner = anchor + front * 1.6f + right * (side * 1.2f);
+                        spot = FloorAt(frontCorner, floorY + 1.4f, 3.0f, out float y) ? new Vector3(frontCorner.x, y, frontCorner.z) : new Vector3(frontCorner.x, floorY, frontCorner.z);
                         headroom = Headroom(spot);
                         Plugin.Log.LogWarning($"No clear spot beside the gacha machine for the {kind} Dummy; it stands in front of the machine instead. "
                             + "Adjust SideGap / ForwardOffset in TargetDummy.cfg if it's in the way.");
@@ -251,7 +251,7 @@ namespace TargetDummy
             {
                 reasons.Add($"{kv.Key} {kv.Value}");
             }
-            Debug($"Spot search: " + (bestScore < float.MaxValue ? $"best {best}, score {bestScore:0.00}" : "nothing clear") + "; rejected: " + string.Join(", ", reasons) + ".");
+            Debug("Spot search: " + (bestScore < float.MaxValue ? $"best {best}, score {bestScore:0.00}" : "nothing clear") + "; rejected: " + string.Join(", ", reasons) + ".");
             // bestScore remains MaxValue only when every candidate was rejected.
             return bestScore < float.MaxValue;
         }
@@ -307,14 +307,14 @@ namespace TargetDummy
                 return "low ceiling";
             }
             Vector3 eye = floor + Vector3.up * 1.1f;
-            Vector3 bottle = anchor + Vector3.up * 1.1f;
+            Vector3 anchorEye = anchor + Vector3.up * 1.1f;
             // Cast both ways, since a linecast misses surfaces whose back faces it; a hit within
             // 0.5 m of either end is ignored.
-            if (Physics.Linecast(eye, bottle, out RaycastHit hit, LevelMask, QueryTriggerInteraction.Ignore) && hit.distance < Vector3.Distance(eye, bottle) - 0.5f)
+            if (Physics.Linecast(eye, anchorEye, out RaycastHit hit, LevelMask, QueryTriggerInteraction.Ignore) && hit.distance < Vector3.Distance(eye, anchorEye) - 0.5f)
             {
                 return "behind a wall";
             }
-            if (Physics.Linecast(bottle, eye, out hit, LevelMask, QueryTriggerInteraction.Ignore) && hit.distance < Vector3.Distance(eye, bottle) - 0.5f)
+            if (Physics.Linecast(anchorEye, eye, out hit, LevelMask, QueryTriggerInteraction.Ignore) && hit.distance < Vector3.Distance(eye, anchorEye) - 0.5f)
             {
                 return "behind a wall";
             }
