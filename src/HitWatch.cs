@@ -207,7 +207,7 @@ namespace TargetDummy
         static readonly FieldInfo ImpactForceField = AccessTools.Field(typeof(PhysGrabObjectImpactDetector), "impactForce");
         static readonly FieldInfo InCartField = AccessTools.Field(typeof(PhysGrabObjectImpactDetector), "inCart");
 
-        static float F(FieldInfo f, object o) => f == null ? 0f : (float)f.GetValue(o);
+        static float ReadFloat(FieldInfo f, object o) => f == null ? 0f : (float)f.GetValue(o);
 
         // Each object backs off on its own after touching the dummy.
         static readonly Dictionary<PhysGrabObjectImpactDetector, float> impactCooldown
@@ -235,14 +235,14 @@ namespace TargetDummy
 
                 var rb = RbField?.GetValue(__instance) as Rigidbody;
                 float mass = rb != null ? rb.mass : 1f;
-                float breakForce = F(BreakForceField, __instance);
+                float breakForce = ReadFloat(BreakForceField, __instance);
                 // Heavier objects need more break force per level; mass below 1 counts as 1. For
                 // example, mass 3 needs three times each level threshold.
                 float massRatio = Mathf.Max(mass, 1f);
-                int level = breakForce > F(Level3Field, __instance) * massRatio ? 3
-                    : breakForce > F(Level2Field, __instance) * massRatio ? 2
-                    : breakForce > F(Level1Field, __instance) * massRatio ? 1 : 0;
-                float impactForce = F(ImpactForceField, __instance);
+                int level = breakForce > ReadFloat(Level3Field, __instance) * massRatio ? 3
+                    : breakForce > ReadFloat(Level2Field, __instance) * massRatio ? 2
+                    : breakForce > ReadFloat(Level1Field, __instance) * massRatio ? 1 : 0;
+                float impactForce = ReadFloat(ImpactForceField, __instance);
                 // Without a break level, only an impact force above 20 is still reported, with no
                 // damage.
                 if (level == 0 && impactForce <= 20f) return;
