@@ -100,7 +100,7 @@ namespace TargetDummy
         private void Build(Material template, float maxHeight)
         {
             float total = IsAlly ? Settings.AllyTotalHeight.Value : Settings.TotalHeight.Value;
-            float droid = IsAlly ? Settings.DroidHeight.Value : Settings.RobeHeight.Value;
+            float modelHeight = IsAlly ? Settings.DroidHeight.Value : Settings.RobeHeight.Value;
             // Squeezes the whole dummy to fit low ceilings, but never below 1.6 m. With 1.2 m of
             // headroom and a 2.4 m dummy, fit = 1.6 / 2.4, which is 67%, so it can still poke
             // through.
@@ -109,13 +109,13 @@ namespace TargetDummy
                 float fit = Mathf.Max(1.6f, maxHeight) / total;
                 Plugin.Log.LogInfo($"{name}: only {maxHeight:0.00} m of headroom, so it's {fit * 100f:0}% of its usual height.");
                 total *= fit;
-                droid *= fit;
+                modelHeight *= fit;
             }
-            // Leaves at least the base plus 5 cm beneath the droid, so upperLift stays above
+            // Leaves at least the base plus 5 cm beneath the model, so upperLift stays above
             // BaseTop.
-            droid = Mathf.Min(droid, total - BaseTop - 0.05f);
-            // Where the droid's feet stand: whatever height is left under it.
-            float upperLift = total - droid;
+            modelHeight = Mathf.Min(modelHeight, total - BaseTop - 0.05f);
+            // Where the model's feet stand: whatever height is left under it.
+            float upperLift = total - modelHeight;
             float crossbarHeight = IsAlly ? Settings.AllyCrossbarHeight.Value : Settings.CrossbarHeight.Value;
             float facing = IsAlly ? Settings.DroidYaw.Value : Settings.RobeYaw.Value;
             var model = IsAlly ? BorrowedModel.Droid : BorrowedModel.Robe;
@@ -128,21 +128,21 @@ namespace TargetDummy
             upper.SetParent(transform, false);
             upper.localPosition = new Vector3(0f, BaseTop, 0f);
 
-            // The fallback size for an unmeasured model is 0.9 wide, the droid's height tall and
+            // The fallback size for an unmeasured model is 0.9 wide, the model's height tall and
             // BaseTop deep.
-            Vector3 crossbarSize = new(0.9f, droid, BaseTop);
+            Vector3 modelSize = new(0.9f, modelHeight, BaseTop);
             var visual = model.Spawn(upper);
             if (visual != null)
             {
                 visual.transform.localRotation = Quaternion.Euler(0f, facing, 0f);
                 visual.SetActive(true);
 
-                // Fit it to the droid's height and stand its feet at that height.
+                // Fit it to modelHeight and stand its feet at upperLift.
                 if (RendererBounds(visual, out var raw) && raw.size.y > 0.01f)
                 {
-                    // Scales uniformly so the model is exactly as tall as the droid. For example,
+                    // Scales uniformly so the model is exactly modelHeight tall. For example,
                     // a 2 m raw model fitted to 1.5 m gets a scale of 0.75.
-                    visual.transform.localScale = Vector3.one * (droid / raw.size.y);
+                    visual.transform.localScale = Vector3.one * (modelHeight / raw.size.y);
                     // Measured again after scaling, since the offsets below need the scaled size.
                     RendererBounds(visual, out raw);
                     Vector3 center = transform.InverseTransformPoint(raw.center);
@@ -150,7 +150,7 @@ namespace TargetDummy
                     // Centres the model on the post horizontally and lifts its lowest point to
                     // upperLift.
                     visual.transform.position += new Vector3(-center.x, upperLift - bottom, -center.z);
-                    crossbarSize = raw.size;
+                    modelSize = raw.size;
                 }
                 else
                 {
@@ -158,13 +158,13 @@ namespace TargetDummy
                 }
             }
 
-            // The post reaches 80% of the droid's height and the crossbar sits at the configured
+            // The post reaches 80% of the model's height and the crossbar sits at the configured
             // fraction of it. Both heights are measured from the dummy's root.
-            float top = upperLift + droid * 0.8f;
-            float crossbar = upperLift + droid * crossbarHeight;
+            float top = upperLift + modelHeight * 0.8f;
+            float crossbar = upperLift + modelHeight * crossbarHeight;
             // Slightly wider than the model, but kept between 1.3 and 3.2 m however large or small
             // the model is.
-            float bodyWidth = Mathf.Clamp(crossbarSize.x * 1.1f, 1.3f, 3.2f);
+            float bodyWidth = Mathf.Clamp(modelSize.x * 1.1f, 1.3f, 3.2f);
 
             var post = MeshLibrary.Get(ModelFile, "TD_Post");
             if (post != null)
@@ -186,23 +186,23 @@ namespace TargetDummy
             Chest = new GameObject("Chest").transform;
             Chest.SetParent(upper, false);
             // Root-relative height minus BaseTop, because the chest is parented to the upper.
-            Chest.localPosition = new Vector3(0f, upperLift + droid * BaseTop - BaseTop, 0f);
+            Chest.localPosition = new Vector3(0f, upperLift + modelHeight * BaseTop - BaseTop, 0f);
 
-            // What you actually shoot: a capsule through the droid, so it is not
+            // What you actually shoot: a capsule through the model, so it is not
             // mostly empty air above its head and heels.
-            float bodyRadius = Mathf.Clamp(Mathf.Min(crossbarSize.x, crossbarSize.z) * 0.5f, 0.25f, BaseTop);
+            float bodyRadius = Mathf.Clamp(Mathf.Min(modelSize.x, modelSize.z) * 0.5f, 0.25f, BaseTop);
             var body = Hitbox("Hitbox Body").AddComponent<CapsuleCollider>();
-            body.center = new Vector3(0f, upperLift + droid / 2f, 0f);
+            body.center = new Vector3(0f, upperLift + modelHeight / 2f, 0f);
             body.radius = bodyRadius;
             // Never shorter than its diameter, which Unity would otherwise treat as a sphere
             // anyway.
-            body.height = Mathf.Max(droid, bodyRadius * 2f);
+            body.height = Mathf.Max(modelHeight, bodyRadius * 2f);
             // 1 is the Y axis, so the capsule stands upright.
             body.direction = 1;
             hitboxes.Add(body);
             bodyHitbox = body;
             hitboxes.Add(Box("Hitbox Crossbar", new Vector3(0f, crossbar, 0f), new Vector3(bodyWidth, 0.16f, 0.16f)));
-            // A post hitbox exists only when there is a gap between the base and the droid.
+            // A post hitbox exists only when there is a gap between the base and the model.
             if (upperLift > BaseTop)
                 hitboxes.Add(Box("Hitbox Post", new Vector3(0f, (BaseTop + upperLift) / 2f, 0f),
                     new Vector3(0.14f, upperLift - BaseTop, 0.14f)));
@@ -210,7 +210,7 @@ namespace TargetDummy
 
             // The depth uses the model's measured depth, but never less than 1.3 m.
             localBounds = new Bounds(new Vector3(0f, total / 2f, 0f),
-                new Vector3(Mathf.Max(bodyWidth, 1.3f), total, Mathf.Max(crossbarSize.z, 1.3f)));
+                new Vector3(Mathf.Max(bodyWidth, 1.3f), total, Mathf.Max(modelSize.z, 1.3f)));
 
             float totalY = total + 0.35f;
             if (IsAlly)
@@ -232,7 +232,7 @@ namespace TargetDummy
 
             this.total = DamagePopup.Persistent(transform, new Vector3(0f, totalY, 0f));
 
-            Plugin.Log.LogInfo($"{name} built: {total:0.##} m tall, model {crossbarSize.x:0.##} x {crossbarSize.y:0.##} x {crossbarSize.z:0.##} m, crossbar {bodyWidth:0.##} m"
+            Plugin.Log.LogInfo($"{name} built: {total:0.##} m tall, model {modelSize.x:0.##} x {modelSize.y:0.##} x {modelSize.z:0.##} m, crossbar {bodyWidth:0.##} m"
                 + (IsAlly ? $", {Health}/{MaxHealth} health." : "."));
         }
 
