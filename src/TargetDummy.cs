@@ -63,7 +63,7 @@ namespace TargetDummy
                 // The view ID is written through the private field so Photon never allocates or
                 // registers it; ViewId is only matched by the lookup patch below.
                 ViewIdField?.SetValue(view, ViewId);
-                var hurt = go.GetComponent<PlayerHealth>() ?? go.AddComponent<PlayerHealth>();
+                var playerHealth = go.GetComponent<PlayerHealth>() ?? go.AddComponent<PlayerHealth>();
                 var sight = go.GetComponent<PlayerVisionTarget>() ?? go.AddComponent<PlayerVisionTarget>();
                 var avatar = go.GetComponent<PlayerAvatar>() ?? go.AddComponent<PlayerAvatar>();
 
@@ -76,17 +76,17 @@ namespace TargetDummy
                 // The avatar, health and vision target all share one view and point at each other,
                 // so any of them leads back to the same dummy.
                 avatar.photonView = view;
-                avatar.playerHealth = hurt;
+                avatar.playerHealth = playerHealth;
                 avatar.PlayerVisionTarget = sight;
                 NameField?.SetValue(avatar, DisplayName);
 
-                HealthAvatarField?.SetValue(hurt, avatar);
-                HealthViewField?.SetValue(hurt, view);
+                HealthAvatarField?.SetValue(playerHealth, avatar);
+                HealthViewField?.SetValue(playerHealth, view);
                 sight.VisionTransform = vision;
                 VisionAvatarField?.SetValue(sight, avatar);
                 VisionViewField?.SetValue(sight, view);
 
-                health = hurt;
+                health = playerHealth;
                 Avatar = avatar;
                 // Copies the owner's current health so mods reading PlayerHealth see the real
                 // values from the start.
