@@ -61,7 +61,7 @@ namespace TargetDummy
         {
             // Only the host acts on requests, and only while the Ally Dummy exists.
             if (!SemiFunc.IsMasterClientOrSingleplayer() || Dummy.Ally == null) return;
-            if (!(e.CustomData is object[] data) || data.Length < 2 || !(data[0] as string == Tag)
+            if (!(e.CustomData is object[] data) || data.Length < 2 || data[0] as string != Tag
                 || !(data[1] is float[] d) || d.Length < 5) return;
             // Clamped so that a negative or huge request cannot heal or hurt without bound.
             int amount = Mathf.Clamp(Mathf.RoundToInt(d[1]), 0, 100000);
@@ -78,7 +78,7 @@ namespace TargetDummy
         {
             if (e.Code == RequestCode) { OnRequest(e); return; }
             if (e.Code != EventCode) return;
-            if (!(e.CustomData is object[] data) || data.Length < 2 || !(data[0] as string == Tag)) return;
+            if (!(e.CustomData is object[] data) || data.Length < 2 || data[0] as string != Tag) return;
             // Short payloads are dropped instead of being read past their end.
             if (!(data[1] is float[] d) || d.Length < 20) return;
             var h = new HitInfo
