@@ -128,7 +128,6 @@ internal class DamagePopup : MonoBehaviour
         var pop = t < 0.12f ? Mathf.Lerp(1.6f, 1f, t / 0.12f) : 1f;
         transform.localScale = Vector3.one * pop * DistanceScale(transform.position);
 
-        // Solid for a while, then fades out at the end
         var fadeColor = color;
         // Fully solid until 65% of its life, then fades in a straight line to 0 at the end.
         fadeColor.a = t < 0.65f ? 1f : 1f - (t - 0.65f) / 0.35f;
